@@ -135,6 +135,7 @@ done:
 	close(client);
 }
 
+/* Serves the connections one after another until the listening socket is shut down. */
 static void *AcceptConnections(void *unused)
 {
 	for (;;)
@@ -145,6 +146,15 @@ static void *AcceptConnections(void *unused)
 		else if (EINTR != errno && ECONNABORTED != errno)
 			return NULL;
 	}
+}
+
+/* Closes the listening socket and drops the TLS context. */
+static void CloseListener(void)
+{
+	close(listener);
+	listener = -1;
+	SSL_CTX_free(context);
+	context = NULL;
 }
 
 /* Listens on the port on all addresses and serves from a thread of its own; non-zero when it can't. */
@@ -159,10 +169,7 @@ int StartServer(void)
 	setsockopt(listener, SOL_SOCKET, SO_REUSEADDR, &reuse, sizeof reuse);
 	if (bind(listener, (struct sockaddr *)&address, sizeof address) || listen(listener, SOMAXCONN) || pthread_create(&acceptThread, NULL, AcceptConnections, NULL))
 	{
-		close(listener);
-		listener = -1;
-		SSL_CTX_free(context);
-		context = NULL;
+		CloseListener();
 		return 1;
 	}
 	return 0;
@@ -175,9 +182,6 @@ int StopServer(void)
 		return 1;
 	shutdown(listener, SHUT_RDWR);
 	pthread_join(acceptThread, NULL);
-	close(listener);
-	listener = -1;
-	SSL_CTX_free(context);
-	context = NULL;
+	CloseListener();
 	return 0;
 }
