@@ -34,7 +34,7 @@ namespace Microsoft.WindowsMobile.Samples.FakeServer.Core
 		public void Remove(FakeResponse value)
 		{
 			// Removal is by reference equality, and only the first match is removed. A missing
-			// item is ignored.
+			// item throws ArgumentException.
 			List.Remove(value);
 		}
 		/// <summary>
