@@ -204,7 +204,7 @@ namespace Microsoft.WindowsMobile.Samples.FakeServer.Core
                     // request sends index 4 % 3 = 1. The counter only grows and is never reset,
                     // and a zero count here throws on the modulo.
                     cFakeResponse = defaultResponses.At(currDefaultIndex % defaultResponses.Count);
-                    currDefaultIndex = (currDefaultIndex + 1);
+                    currDefaultIndex++;
                 }
 				else
 				{
